@@ -21,7 +21,7 @@ public class MainFormTests{
     static MainForm Connect(Device d){return Connect(d.Address+":"+d.Port);}
     // Selects the file as Browse does after the dialog.
     static void Select(MainForm f,string path){typeof(MainForm).GetField("selectedPath",Own).SetValue(f,path);((TextBox)F(f,"fileBox")).Text=path;Run(f,"Analyze");}
-    static string Image(params string[] text){string p=Path.GetTempFileName();byte[] noise=new byte[300000];new Random(7).NextBytes(noise);for(int i=0;i<noise.Length;i++)noise[i]&=0x7F;byte[] head=Encoding.GetEncoding("iso-8859-1").GetBytes(string.Join(" ",text));using(FileStream s=File.Create(p)){s.Write(head,0,head.Length);s.Write(noise,0,noise.Length);}return p;}
+    static string Image(params string[] text){string p=Path.GetTempFileName();byte[] noise=new byte[300000];new Random(7).NextBytes(noise);byte[] head=Encoding.GetEncoding("iso-8859-1").GetBytes(string.Join(" ",text));using(FileStream s=File.Create(p)){s.Write(head,0,head.Length);s.Write(noise,0,noise.Length);}return p;}
     static string Good(){return Image("\u00E9","OBDAZO-SQM-PRO","V1.8.0");}
 
     [Fact]public void StartShowsFirmwareUpdateWithArt(){
