@@ -9,7 +9,7 @@ using System.Windows.Forms;
 public class MainForm:Form{
     const string USER="admin",PASS="PASSWORD_PLACEHOLDER";
     Panel infoOverlay;
-    bool deviceIsPro,firmwareIsPro,firmwareEsp;
+    bool deviceIsPro,firmwareIsPro,firmwareEsp;int uploading;
     Label nFw,nDisc,nInfo,nSet,nHelp,nAbout,currentNav;
     TextBox ip=new TextBox(),fileBox=new TextBox(),log=new TextBox();
     Label modelVal=new Label(),hwVal=new Label(),fwVal=new Label(),serialVal=new Label(),ipVal=new Label();
@@ -355,7 +355,7 @@ public class MainForm:Form{
         // this and disables upload.
         bool ok=deviceIsPro&&firmwareIsPro&&firmwareEsp;
         UI(delegate{
-            upload.Enabled=ok;
+            upload.Enabled=ok&&uploading==0;
             step2.BackColor=ok?green:Color.FromArgb(13,43,70);
             compat.Text=ok?"✓  Firmware is compatible with this device.\n    You can proceed with the update.":"Device and firmware must both be verified as SQM PRO.";
             compat.ForeColor=ok?green:muted;
@@ -364,11 +364,11 @@ public class MainForm:Form{
     void Upload()
     {
         // Upload only proceeds while the button is enabled, and only Validate enables it, after
-        // device, header and model tag all pass.
-        if(!upload.Enabled)return;
-        // The bytes sent are read from disk again here rather than reused from Analyze. The button
-        // is disabled first so a second click cannot start a parallel upload.
-        byte[] fw=File.ReadAllBytes(selectedPath);UI(delegate{upload.Enabled=false;bar.Value=0;pct.Text="0%";step3.BackColor=blue;});Log("Starting multipart/form-data upload to /api/ota ...");
+        // device, header and model tag all pass, and while no other upload runs. The flag is taken
+        // atomically, so a quick second click cannot start a parallel upload either.
+        if(!upload.Enabled||System.Threading.Interlocked.Exchange(ref uploading,1)==1)return;
+        // The bytes sent are read from disk again here rather than reused from Analyze.
+        try{byte[] fw=File.ReadAllBytes(selectedPath);UI(delegate{upload.Enabled=false;bar.Value=0;pct.Text="0%";step3.BackColor=blue;});Log("Starting multipart/form-data upload to /api/ota ...");
         // The boundary is built from the current tick count in hex, so each upload gets a fresh
         // value that is unlikely to appear inside the firmware bytes.
         string b="----OBDAZO"+DateTime.Now.Ticks.ToString("x");
@@ -384,7 +384,7 @@ public class MainForm:Form{
         // percentage is computed in long because off*100 in int would overflow once the file
         // passes about 21 MB. For example, off=16384 of a 1,000,000-byte file gives 1%. Each UI
         // update is a synchronous Invoke, so the bar never runs ahead of the bytes written.
-        System.Diagnostics.Stopwatch sw=System.Diagnostics.Stopwatch.StartNew();using(Stream rs=r.GetRequestStream()){rs.Write(head,0,head.Length);int off=0;int chunk=16*1024;while(off<fw.Length){int len=Math.Min(chunk,fw.Length-off);rs.Write(fw,off,len);off+=len;int p=(int)(off*100L/fw.Length);UI(delegate{bar.Value=p;pct.Text=p+"%";});}rs.Write(tail,0,tail.Length);}        string resp="";using(HttpWebResponse wr=(HttpWebResponse)r.GetResponse())using(StreamReader sr=new StreamReader(wr.GetResponseStream()))resp=sr.ReadToEnd();        Log("Device response: "+resp);Log("Upload completed in "+sw.Elapsed.ToString(@"mm\:ss")+". Waiting for restart...");
+        System.Diagnostics.Stopwatch sw=System.Diagnostics.Stopwatch.StartNew();using(Stream rs=r.GetRequestStream()){rs.Write(head,0,head.Length);int off=0;int chunk=16*1024;while(off<fw.Length){int len=Math.Min(chunk,fw.Length-off);rs.Write(fw,off,len);off+=len;int p=(int)(off*100L/fw.Length);UI(delegate{bar.Value=p;pct.Text=p+"%";});}rs.Write(tail,0,tail.Length);}        string resp="";using(HttpWebResponse wr=(HttpWebResponse)r.GetResponse())using(StreamReader sr=new StreamReader(wr.GetResponseStream()))resp=sr.ReadToEnd();        Log("Device response: "+resp);Log("Upload completed in "+sw.Elapsed.ToString(@"mm\:ss")+". Waiting for restart...");}catch{uploading=0;throw;}
         UI(delegate{step3.BackColor=green;step4.BackColor=blue;});
         // This gives the device time to drop its server and start rebooting before polling, so an
         // answer from the old firmware is less likely to be taken as the restart.
@@ -414,7 +414,7 @@ public class MainForm:Form{
         Log(back?"SUCCESS: SQM PRO is online after restart.":"WARNING: reconnect verification timed out.");
         // On success Detect runs again to refresh the shown firmware version and re-verify the
         // identity. Detect overwrites deviceRaw and deviceIsPro with what it reads.
-        if(back){deviceRaw=det;deviceIsPro=true;Detect();}else Validate();
+        uploading=0;if(back){deviceRaw=det;deviceIsPro=true;Detect();}else Validate();
     }
 }
 static class Program{[STAThread]static void Main(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new MainForm());}}

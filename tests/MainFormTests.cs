@@ -59,7 +59,12 @@ public class MainFormTests{
     [Fact]public void UploadSendsTheImageAndShowsTheNewVersion(){
         Device d=Dev("127.0.0.1",FreePort().ToString());string p=Good();
         try{
-            MainForm f=Connect(d);Select(f,p);Run(f,"Upload");
+            MainForm f=Connect(d);Select(f,p);Exception err=null;
+            // A double click, then Browse during the restart wait: only one upload may run, and the button stays off.
+            System.Threading.ThreadStart up=delegate{try{Run(f,"Upload");}catch(Exception e){err=e;}};System.Threading.Thread a=new System.Threading.Thread(up),b=new System.Threading.Thread(up);a.Start();b.Start();
+            while(err==null&&!T(f,"log").Contains("Waiting for restart"))System.Threading.Thread.Sleep(20);
+            Select(f,p);Assert.False(((Button)F(f,"upload")).Enabled);a.Join();b.Join();
+            Assert.Null(err);Assert.Equal(2,T(f,"log").Split(new[]{"Starting multipart"},StringSplitOptions.None).Length);
             Assert.Equal(File.ReadAllBytes(p),d.Image);
             Assert.Contains("SUCCESS",T(f,"log"));Assert.Equal("100%",T(f,"pct"));Assert.Equal("V1.8.0",T(f,"fwVal"));
         }finally{d.Stop();File.Delete(p);}
@@ -70,6 +75,7 @@ public class MainFormTests{
             MainForm f=Connect(d);Select(f,p);
             Assert.Contains("401",Assert.Throws<WebException>(delegate{Run(f,"Upload");}).Message);
             Assert.Null(d.Image);Run(f,"Detect");Assert.Equal("V1.7.0",T(f,"fwVal"));
+            Assert.Throws<WebException>(delegate{Run(f,"Upload");});// a failed upload leaves the next one free to try
         }finally{d.Stop();File.Delete(p);}
     }
     [Fact]public void AnalyzeLogsTheImageAndBlocksBadOnes(){
