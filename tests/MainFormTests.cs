@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 [assembly:CollectionBehavior(DisableTestParallelization=true)]
@@ -61,8 +62,8 @@ public class MainFormTests{
         try{
             MainForm f=Connect(d);Select(f,p);Exception err=null;
             // A double click, then Browse during the restart wait: only one upload may run, and the button stays off.
-            System.Threading.ThreadStart up=delegate{try{Run(f,"Upload");}catch(Exception e){err=e;}};System.Threading.Thread a=new System.Threading.Thread(up),b=new System.Threading.Thread(up);a.Start();b.Start();
-            while(err==null&&!T(f,"log").Contains("Waiting for restart"))System.Threading.Thread.Sleep(20);
+            ThreadStart up=delegate{try{Run(f,"Upload");}catch(Exception e){err=e;}};Thread a=new Thread(up),b=new Thread(up);a.Start();b.Start();
+            while(err==null&&!T(f,"log").Contains("Waiting for restart"))Thread.Sleep(20);
             Select(f,p);Assert.False(((Button)F(f,"upload")).Enabled);a.Join();b.Join();
             Assert.Null(err);Assert.Equal(2,T(f,"log").Split(new[]{"Starting multipart"},StringSplitOptions.None).Length);
             Assert.Equal(File.ReadAllBytes(p),d.Image);
