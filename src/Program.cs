@@ -81,8 +81,8 @@ public class MainForm:Form{
     {
         try
         {
-            string basic=AppDomain.CurrentDomain.BaseDirectory;
-            string[] candidates=new string[]{Path.Combine(basic,"assets",name),Path.Combine(basic,name)};
+            string baseDir=AppDomain.CurrentDomain.BaseDirectory;
+            string[] candidates=new string[]{Path.Combine(baseDir,"assets",name),Path.Combine(baseDir,name)};
             // The image is copied into a new Bitmap so the file is released when the using block
             // ends. Missing or unreadable files yield null, and the PictureBox then stays empty.
             foreach(string path in candidates)if(File.Exists(path))using(Image img=Image.FromFile(path))return new Bitmap(img);
