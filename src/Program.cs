@@ -153,7 +153,7 @@ public class MainForm:Form{
         try{
             // Get builds its URL from the ip box, so the candidate host must be placed there
             // first. The finally block puts the previous text back even on failure.
-            Action setIp=delegate{ip.Text=host;};UI(setIp);
+            UI(delegate{ip.Text=host;});
             // Endpoints are tried in order, each only if the previous one threw. If the last one
             // also throws, the outer catch returns false.
             try{raw=Get("/api/v1/device");}catch{try{raw=Get("/version");}catch{raw=Get("/api/v1/ota/info");}}
@@ -161,7 +161,7 @@ public class MainForm:Form{
             // OBDAZO-SQM-PRO test is already covered by those two.
             return raw.IndexOf("OBDAZO",StringComparison.OrdinalIgnoreCase)>=0 && (raw.IndexOf("SQM",StringComparison.OrdinalIgnoreCase)>=0 || raw.IndexOf("OBDAZO-SQM-PRO",StringComparison.OrdinalIgnoreCase)>=0);
         }catch{return false;}
-        finally{Action restoreIp=delegate{ip.Text=old;};UI(restoreIp);}}
+        finally{UI(delegate{ip.Text=old;});}}
     void Detect()
     {
         string host=ip.Text.Trim();
@@ -292,8 +292,7 @@ public class MainForm:Form{
         }
         if(found.Length>0)
         {
-            string discovered=found;
-            UI(delegate{ip.Text=discovered;});
+            UI(delegate{ip.Text=found;});
             Log("OBDAZO device found at "+found);
             // The ip box is updated synchronously through Invoke before Detect reads it on this
             // same background thread.
