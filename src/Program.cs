@@ -35,7 +35,8 @@ public class MainForm:Form{
         l.ForeColor=Color.White;
         l.AutoEllipsis=true;
         return l;
-    }    void BuildUI(){
+    }
+    void BuildUI(){
         Panel s=new Panel();s.SetBounds(0,0,345,980);s.BackColor=Color.FromArgb(2,13,28);Controls.Add(s);PictureBox logo=new PictureBox();logo.SetBounds(30,24,285,88);logo.BackColor=Color.FromArgb(2,13,28);logo.SizeMode=PictureBoxSizeMode.Zoom;logo.Image=LoadAsset("obdazo_wordmark.png");Label logoFallback=Lab("",1,0,0,1,1,false);nFw=Nav("☁   Firmware Update",145,true);nDisc=Nav("⌕   Discover Devices",210,false);nInfo=Nav("ⓘ   Device Info",275,false);nSet=Nav("⚙   Settings",340,false);nHelp=Nav("?   Help",405,false);nAbout=Nav("◇   About",470,false);currentNav=nFw;
         Label[] navItems=new Label[]{nFw,nDisc,nInfo,nSet,nHelp,nAbout};
         foreach(Label nav in navItems){nav.Cursor=Cursors.Hand;nav.MouseEnter+=delegate(object sender,EventArgs args){Label item=(Label)sender;if(item!=currentNav)item.BackColor=Color.FromArgb(7,70,125);};nav.MouseLeave+=delegate(object sender,EventArgs args){Label item=(Label)sender;if(item!=currentNav)item.BackColor=Color.Transparent;};}
@@ -383,7 +384,7 @@ public class MainForm:Form{
         // percentage is computed in long because off*100 in int would overflow once the file
         // passes about 21 MB. For example, off=16384 of a 1,000,000-byte file gives 1%. Each UI
         // update is a synchronous Invoke, so the bar never runs ahead of the bytes written.
-        System.Diagnostics.Stopwatch sw=System.Diagnostics.Stopwatch.StartNew();using(Stream rs=r.GetRequestStream()){rs.Write(head,0,head.Length);int off=0;int chunk=16*1024;while(off<fw.Length){int len=Math.Min(chunk,fw.Length-off);rs.Write(fw,off,len);off+=len;int p=(int)(off*100L/fw.Length);UI(delegate{bar.Value=p;pct.Text=p+"%";});}rs.Write(tail,0,tail.Length);}        string resp="";using(HttpWebResponse wr=(HttpWebResponse)r.GetResponse())using(StreamReader sr=new StreamReader(wr.GetResponseStream()))resp=sr.ReadToEnd();        Log("Device response: "+resp);Log("Upload completed in "+sw.Elapsed.ToString(@"mm\:ss")+". Waiting for restart...");}catch{uploading=0;throw;}
+        System.Diagnostics.Stopwatch sw=System.Diagnostics.Stopwatch.StartNew();using(Stream rs=r.GetRequestStream()){rs.Write(head,0,head.Length);int off=0;int chunk=16*1024;while(off<fw.Length){int len=Math.Min(chunk,fw.Length-off);rs.Write(fw,off,len);off+=len;int p=(int)(off*100L/fw.Length);UI(delegate{bar.Value=p;pct.Text=p+"%";});}rs.Write(tail,0,tail.Length);}string resp="";using(HttpWebResponse wr=(HttpWebResponse)r.GetResponse())using(StreamReader sr=new StreamReader(wr.GetResponseStream()))resp=sr.ReadToEnd();Log("Device response: "+resp);Log("Upload completed in "+sw.Elapsed.ToString(@"mm\:ss")+". Waiting for restart...");}catch{uploading=0;throw;}
         UI(delegate{step3.BackColor=green;step4.BackColor=blue;});
         // This gives the device time to drop its server and start rebooting before polling, so an
         // answer from the old firmware is less likely to be taken as the restart.
